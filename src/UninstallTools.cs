@@ -47,7 +47,7 @@ namespace CustomActionEldalin {
         public static ActionResult ReadStorageDirectories_AI(Session session) {
             ActionResult result = ActionResult.Success;
             try {
-                string storagesPath = Path.Combine(session.CustomActionData[AI_application_directory], StoragesLogFilename);
+                string storagesPath = Path.Combine(session[AI_application_directory], StoragesLogFilename);
                 if (File.Exists(storagesPath)) {
                     string[] readResult = File.ReadAllLines(storagesPath);
                     // Builds a value of the form STORAGES_LIST|a|b. The first item is the property
