@@ -2,6 +2,7 @@ using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -66,9 +67,9 @@ namespace CustomActionEldalin
             }
             Int32 currentVersionInt = Int32.Parse(currentVersionNoDot);
 
-            // Folders are taken in the order Directory.GetDirectories returns them. The first
-            // script that fails stops the loop, and the remaining folders are not applied.
-            foreach (string d in Directory.GetDirectories(scriptsroot)) {
+            // Folders are taken in name order, as Windows lists them. The first script that fails
+            // stops the loop, and the remaining folders are not applied.
+            foreach (string d in Directory.GetDirectories(scriptsroot).OrderBy(n => n, StringComparer.OrdinalIgnoreCase)) {
                 var fio = new FileInfo(d);
                 var versionNoDot = regDot.Replace(fio.Name, "");
                 // Each folder name under the scripts root is reduced to its digits the same way,

@@ -1,6 +1,7 @@
 using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -39,6 +40,38 @@ namespace CustomActionEldalin.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, "x");
             return path;
+        }
+
+        internal static readonly string Stubs = FindStubs(AppDomain.CurrentDomain.BaseDirectory);
+
+        private static string FindStubs(string folder)
+        {
+            string stubs = Path.Combine(folder, "stubs");
+            return Directory.Exists(stubs) ? stubs : FindStubs(Path.GetDirectoryName(folder.TrimEnd('/')));
+        }
+
+        /// <summary>
+        /// Runs a bash script and returns its exit code; what it printed goes to output.
+        /// </summary>
+        internal static int Bash(string script, out string output)
+        {
+            ProcessStartInfo info = new ProcessStartInfo("bash", "-c \"" + script.Replace("\"", "\\\"") + "\"");
+            info.UseShellExecute = false;
+            info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
+            using (Process process = Process.Start(info))
+            {
+                output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+
+        internal static string Bash(string script)
+        {
+            string output;
+            Assert.True(Bash(script, out output) == 0, script + ": " + output);
+            return output.Trim();
         }
 
         /// <summary>
