@@ -94,25 +94,25 @@ namespace CustomActionEldalin
                             string processID = file.ReadLine();
                             file.Close();
 
-                            // An empty file gives null; it is deleted, and TryParse(null) then
-                            // fails, so this path still reports "cannot be loaded" and returns
-                            // Failure.
+                            // An empty file gives null; it is stale, so it is deleted and the
+                            // check succeeds.
                             if(processID == null)
                             {
                                 System.IO.File.Delete(postmaster_pid_file);
+                                return ActionResult.Success;
                             }
 
                             int postmaster_PID;
                             bool result = Int32.TryParse(processID, out postmaster_PID);
                             if (result)
                             {
-                                // Any running process with that ID counts as a match, whatever
-                                // program it is.
+                                // Only a postgres process with that ID counts as a match; an ID
+                                // reused by another program leaves the file stale.
                                 var processList = Process.GetProcesses(".");
                                 bool process_find = false;
                                 foreach (var proc in processList)
                                 {
-                                    if (proc.Id == postmaster_PID)
+                                    if (proc.Id == postmaster_PID && proc.ProcessName == Constants.postgres)
                                     {
                                         // This path still returns Success; callers must read
                                         // POSTGRES_PID_MESSAGE to stop the install.
@@ -183,16 +183,16 @@ namespace CustomActionEldalin
             
             try
             {
-                // Only the first resolved address is tested, which may be IPv6 or IPv4 depending
-                // on resolution order.
-                IPAddress localAddr = Dns.GetHostEntry("localhost").AddressList[0];
+                // The IPv4 loopback is tested, the address the services listen on.
+                IPAddress localAddr = IPAddress.Loopback;
 
                 try
                 {
-                    // The listener is never stopped, so the port stays bound in this process after
-                    // the check.
+                    // Each listener is stopped again, so the port is free for the service after the
+                    // check.
                     TcpListener server = new TcpListener(localAddr, 45554);
                     server.Start();
+                    server.Stop();
                 }
                 catch (SocketException)
                 {
@@ -203,6 +203,7 @@ namespace CustomActionEldalin
                 {
                     TcpListener server = new TcpListener(localAddr, 45558);
                     server.Start();
+                    server.Stop();
                 }
                 catch (SocketException)
                 {
@@ -213,6 +214,7 @@ namespace CustomActionEldalin
                 {
                     TcpListener server = new TcpListener(localAddr, 5433);
                     server.Start();
+                    server.Stop();
                 }
                 catch (SocketException)
                 {
@@ -223,6 +225,7 @@ namespace CustomActionEldalin
                 {
                     TcpListener server = new TcpListener(localAddr, 8010);
                     server.Start();
+                    server.Stop();
                 }
                 catch (SocketException)
                 {
@@ -233,6 +236,7 @@ namespace CustomActionEldalin
                 {
                     TcpListener server = new TcpListener(localAddr, 55559);
                     server.Start();
+                    server.Stop();
                 }
                 catch (SocketException)
                 {
@@ -501,10 +505,11 @@ namespace CustomActionEldalin
 
                 using (Process process = Process.Start(procCommand))
                 {
-                    // Waiting before reading both streams can stall if netsh fills an output pipe
-                    // buffer before it exits.
+                    // Both streams are read before the wait, stderr in the background, so netsh
+                    // cannot stall on a full output pipe.
+                    var error = process.StandardError.ReadToEndAsync();
+                    output = process.StandardOutput.ReadToEnd() + error.Result;
                     process.WaitForExit();
-                    output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
                     session.Log(output);
                 }
             }

@@ -55,6 +55,9 @@ namespace CustomActionEldalin
                         catch (Exception e)
                         {
                             _count++;
+                            // A partial extraction is removed, so the next attempt does not fail on
+                            // files that already exist and a last failure leaves no data folder.
+                            FileManager.DeleteDirectory(_path, "UnpackDatabase");
                             if (_count < Constants.EXTRACT_RETRY_LIMIT)
                                 Logger.Log(string.Format("UnpackDatabase [WARNING]: Failed {0} times to extract database to: {1}", _count + 1, _path));
                             else
@@ -62,9 +65,6 @@ namespace CustomActionEldalin
                                 Logger.Log(string.Format("UnpackDatabase [EXCEPTION]: Could not extract database in {0} tries.", _count));
                                 throw e;
                             }
-                            // A partial extraction is removed so the next attempt does not fail on
-                            // files that already exist.
-                            FileManager.DeleteDirectory(_path, "UnpackDatabase");
                         }
                     }
                 }

@@ -40,8 +40,8 @@ namespace CustomActionEldalin
                 try
                 {
                     // Check to see if the directory where to save this log file exists, if not, create it.
-                    var _dir = __log_file_path.Remove(__log_file_path.LastIndexOf(Path.DirectorySeparatorChar));
-                    if (!Directory.Exists(_dir))
+                    var _dir = Path.GetDirectoryName(__log_file_path);
+                    if (_dir.Length > 0 && !Directory.Exists(_dir))
                         Directory.CreateDirectory(_dir);
 
                     // Append a log info to the file. e.g.: 10/27/2012 11:05: Something you want to have in a log file.

@@ -65,17 +65,16 @@ namespace CustomActionEldalin
             if (currentVersionNoDot.Length == 0) {
                 return ActionResult.Failure;
             }
-            Int32 currentVersionInt = Int32.Parse(currentVersionNoDot);
+            string currentVersionKey = VersionKey(currentVersion);
 
-            // Folders are taken in name order, as Windows lists them. The first script that fails
-            // stops the loop, and the remaining folders are not applied.
-            foreach (string d in Directory.GetDirectories(scriptsroot).OrderBy(n => n, StringComparer.OrdinalIgnoreCase)) {
+            // Folders are taken in version order. The first script that fails stops the loop, and
+            // the remaining folders are not applied.
+            foreach (string d in Directory.GetDirectories(scriptsroot).OrderBy(n => VersionKey(Path.GetFileName(n)), StringComparer.Ordinal)) {
                 var fio = new FileInfo(d);
                 var versionNoDot = regDot.Replace(fio.Name, "");
-                // Each folder name under the scripts root is reduced to its digits the same way,
-                // so "3.4.80" becomes 3480. Only folders whose number is above the installed one
-                // are applied. A folder name with no digits makes Int32.Parse throw.
-                if (Int32.Parse(versionNoDot) > currentVersionInt) {
+                // Only folders whose version is above the installed one are applied, so "3.5.1"
+                // is applied over 3.4.78 and "3.4.78-initializeqnap" or "1QNAP_EVERY_TIME" are not.
+                if (string.CompareOrdinal(VersionKey(fio.Name), currentVersionKey) > 0) {
                     Logger.Log("version to install :" + versionNoDot);
                     var file = Path.Combine(d, "sql.sql");
                     if (File.Exists(file)) {
@@ -97,6 +96,15 @@ namespace CustomActionEldalin
             return ActionResult.Success;
         }
 
+
+        /// <summary>
+        /// Pads each number in the text to ten digits and drops everything else, so that the keys
+        /// compare as text the way the versions compare: "3.5.1" is above "3.4.78".
+        /// </summary>
+        private static string VersionKey(string version)
+        {
+            return Regex.Replace(Regex.Replace(version, @"\d+", m => m.Value.PadLeft(10, '0')), @"[^0-9]", "");
+        }
 
         private static bool installXOPERODBService(string pg_ctl_exe, string data_path)
         {
@@ -181,6 +189,10 @@ namespace CustomActionEldalin
             , string port = "5433", string pgUser = "postgres", string dbName = "opero21"
             )
         {
+            // Polls up to 100 times at 5000 ms, at most about 500 s, before createuser and createdb
+            // run. It returns silently on timeout, so they may then fail instead.
+            WaitForPostgresTOAcceptRWconnections(psql_exe, 100, 5000);
+
             var pinfo = new ProcessStartInfo();
             pinfo.CreateNoWindow = true;
             pinfo.UseShellExecute = false;
@@ -200,10 +212,6 @@ namespace CustomActionEldalin
             } catch (Exception ) {
                 return false;
             }
-
-            // Polls up to 100 times at 5000 ms, at most about 500 s, before createdb runs. It
-            // returns silently on timeout, so createdb may then fail instead.
-            WaitForPostgresTOAcceptRWconnections(psql_exe, 100, 5000);
 
             var pinfoAlter = new ProcessStartInfo();
             pinfoAlter.CreateNoWindow = true;

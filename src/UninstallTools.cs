@@ -269,10 +269,14 @@ namespace CustomActionEldalin {
         }
         private static void Execute(ProcessStartInfo processInfo) {
             using (Process exeProcess = Process.Start(processInfo)) {
+                // Both streams are read to the end before the wait, stderr in the background, so a
+                // child that fills a pipe is not left blocked while this waits for its exit.
+                var error = exeProcess.StandardError.ReadToEndAsync();
+                string output = exeProcess.StandardOutput.ReadToEnd();
                 exeProcess.WaitForExit();
                 // Output is logged once on every run. A nonzero exit code becomes an exception
                 // carrying that code.
-                Logger.Log($"{exeProcess.StandardOutput.ReadToEnd()} {exeProcess.StandardError.ReadToEnd()}");
+                Logger.Log($"{output} {error.Result}");
                 if (exeProcess.ExitCode != 0) {
                     Logger.Log(exeProcess.StandardOutput.ReadToEnd());
                     Logger.Log(exeProcess.StandardError.ReadToEnd());

@@ -40,9 +40,12 @@ namespace CustomActionEldalin.Tests
             Assert.Equal("0", session["POSTGRES_PID_EXIST"]);
 
             string pidFile = Helpers.NewFile(appdir, "data", "postmaster.pid");
+            string postgres = Path.Combine(Helpers.NewFolder(), "postgres");
+            File.Copy("/bin/sleep", postgres);
+            using (Process server = Process.Start(postgres, "60"))
             using (MessageBoxCloser closer = new MessageBoxCloser())
             {
-                File.WriteAllText(pidFile, Process.GetCurrentProcess().Id + "\n/var/lib/data\n");
+                File.WriteAllText(pidFile, server.Id + "\n/var/lib/data\n");
                 Assert.Equal(ActionResult.Success, CustomActions.SETValueOfPOSTGRES_PID_EXIST(session));
                 Assert.Equal("1", session["POSTGRES_PID_EXIST"]);
                 Assert.Contains("stop other postgres", session["POSTGRES_PID_MESSAGE"]);
@@ -56,13 +59,14 @@ namespace CustomActionEldalin.Tests
                 Assert.Equal(ActionResult.Failure, CustomActions.SETValueOfPOSTGRES_PID_EXIST(session));
                 Assert.Contains("cannot be loaded", session["POSTGRES_PID_MESSAGE"]);
                 Assert.Equal(3, closer.Closed);
+                server.Kill();
             }
         }
 
         [Fact]
         public void IsOperoPortsFree_TellsAHeldPortFromAFreeOne()
         {
-            TcpListener held = new TcpListener(Dns.GetHostEntry("localhost").AddressList[0], 45558);
+            TcpListener held = new TcpListener(IPAddress.Loopback, 45558);
             held.Start();
             try
             {

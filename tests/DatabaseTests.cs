@@ -73,29 +73,39 @@ namespace CustomActionEldalin.Tests
         }
 
         [Fact]
-        public void UnpackDatabase_AI_FailsOnADataZipThatIsNoZip()
+        public void UnpackDatabase_AI_FailsOnABrokenDataZipAndLeavesNoDataFolder()
         {
             string appdir = NewAppDir();
             File.WriteAllText(Path.Combine(appdir, "data.zip"), "no zip");
 
             Assert.Equal(ActionResult.Failure, InstallTools.UnpackDatabase_AI(Helpers.NewSession(appdir, deferred: true)));
+
+            // The second entry fails each time, after the first one is written.
+            File.Delete(Path.Combine(appdir, "data.zip"));
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(appdir, "data.zip"), ZipArchiveMode.Create))
+            {
+                zip.CreateEntry("data/PG_VERSION");
+                zip.CreateEntry("data/PG_VERSION");
+            }
+            Assert.Equal(ActionResult.Failure, InstallTools.UnpackDatabase_AI(Helpers.NewSession(appdir, deferred: true)));
+            Assert.False(Directory.Exists(Path.Combine(appdir, "data")));
         }
 
         [Fact]
         public void CreateDatabaseUsingPSQLEXE_AppliesNewVersionsInOrderAndRollsBackAFailedOne()
         {
             string appdir = NewAppDir();
-            foreach (string version in new[] { "3.4.83", "3.4.81", "3.4.82", "3.4.80" })
+            foreach (string version in new[] { "3.5.1", "3.4.81", "3.4.100", "3.4.80" })
                 AddScript(appdir, version, "sql.sql", $"INSERT INTO public.databasehistory (version) VALUES ('{version}');");
             StartServer(appdir);
             Session session = Helpers.NewSession(appdir, deferred: true);
 
             Assert.Equal(ActionResult.Success, PSQLActions.CreateDatabaseUsingPSQLEXE(session));
-            Assert.Equal("3.4.78,3.4.80,3.4.81,3.4.82,3.4.83", Query(appdir, "SELECT string_agg(version, ',' ORDER BY id) FROM public.databasehistory"));
+            Assert.Equal("3.4.78,3.4.80,3.4.81,3.4.100,3.5.1", Query(appdir, "SELECT string_agg(version, ',' ORDER BY id) FROM public.databasehistory"));
 
-            AddScript(appdir, "3.4.84", "sql.sql", "INSERT INTO public.databasehistory (version) VALUES ('3.4.84'); SELECT * FROM no_such_table;");
+            AddScript(appdir, "3.5.2", "sql.sql", "INSERT INTO public.databasehistory (version) VALUES ('3.5.2'); SELECT * FROM no_such_table;");
             Assert.Equal(ActionResult.Failure, PSQLActions.CreateDatabaseUsingPSQLEXE(session));
-            Assert.Equal("3.4.83", NewestVersion(appdir));
+            Assert.Equal("3.5.1", NewestVersion(appdir));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CustomActionEldalin.Tests
@@ -37,6 +38,21 @@ namespace CustomActionEldalin.Tests
             Assert.Equal(ActionResult.Success, UninstallTools.DeleteIPAddressFromIPListenList_AI(session));
             Assert.DoesNotContain("127.0.0.1:55559", File.ReadAllLines(listenList));
             Assert.Equal(ActionResult.Failure, UninstallTools.DeleteIPAddressFromIPListenList_AI(session));
+        }
+
+        [Fact]
+        public async Task NetshActions_EndWhenNetshPrintsMoreThanAPipeHolds()
+        {
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(listenList), "netsh.exe"), "#!/bin/sh\nhead -c 200000 /dev/zero | tr '\\0' x\n");
+            Session session = Helpers.NewSession(Helpers.NewFolder(), deferred: true);
+
+            Task<ActionResult[]> run = Task.Run(() => new[]
+            {
+                CustomActions.NETSHHttpAddListenIPAddress55559(session),
+                UninstallTools.DeleteIPAddressFromIPListenList_AI(session)
+            });
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.Equal(new[] { ActionResult.Success, ActionResult.Success }, await run);
         }
     }
 }
