@@ -38,21 +38,19 @@ namespace CustomActionEldalin
             Logger.FilePath = Path.Combine(APPDIRVariable, "db_installator.log");
             Logger.Log("begin");
 
-            // This path points to psql.exe. It is used both to read the version and to run
-            // scripts.
-            var pg_ctl_exe = Path.Combine(APPDIRVariable, "pgsql", "bin", "psql.exe");
+            // psql.exe is used both to read the version and to run scripts.
+            var psql_exe = Path.Combine(APPDIRVariable, "pgsql", "bin", "psql.exe");
             var createdb_exe = Path.Combine(APPDIRVariable, "pgsql", "bin", "createdb.exe");
             var scriptsroot = Path.Combine(APPDIRVariable, "DatabasePostgreSQL");
             var createuser_exe = Path.Combine(APPDIRVariable, "pgsql", "bin", "createuser.exe");
             var data_dir = Path.Combine(APPDIRVariable, "data");
-            // These two names do not match the files they point to: intidb_exe holds pg_ctl.exe
-            // and psql_exe holds initdb.exe. Neither is used further down this method.
-            var intidb_exe = Path.Combine(APPDIRVariable, "pgsql", "bin", "pg_ctl.exe");
-            var psql_exe = Path.Combine(APPDIRVariable, "pgsql", "bin", "initdb.exe");
+            // Neither of these two is used further down this method.
+            var pg_ctl_exe = Path.Combine(APPDIRVariable, "pgsql", "bin", "pg_ctl.exe");
+            var initdb_exe = Path.Combine(APPDIRVariable, "pgsql", "bin", "initdb.exe");
 
 
             Logger.Log("GetCurrentVersionTest");
-            var currentVersion = GetCurrentVersionTest(pg_ctl_exe);
+            var currentVersion = GetCurrentVersionTest(psql_exe);
             // Strips every non-digit, including the newline and padding that psql -t leaves around
             // the value. For example, " 3.4.78\n" becomes "3478".
             Regex regDot = new Regex(@"[^0-9]");
@@ -79,20 +77,20 @@ namespace CustomActionEldalin
                     var file = Path.Combine(d, "sql.sql");
                     if (File.Exists(file)) {
                         Logger.Log("File :" + file);
-                        if (!ExecPSQLSingleTransactionTest(pg_ctl_exe, file))
+                        if (!ExecPSQLSingleTransactionTest(psql_exe, file))
                             return ActionResult.Failure;
                     }
                     var filewin = Path.Combine(d, "sqlwin.sql");
                     if (File.Exists(filewin)) {
                         Logger.Log("File :" + filewin);
-                        if (!ExecPSQLSingleTransactionTest(pg_ctl_exe, filewin))
+                        if (!ExecPSQLSingleTransactionTest(psql_exe, filewin))
                             return ActionResult.Failure;
                     }
                 }
             }
             // These always-run scripts run after the versioned ones. Their results are ignored, so
             // a failure here still leaves the method returning Success.
-            SQLEverytimeScriptsTest(pg_ctl_exe, scriptsroot);
+            SQLEverytimeScriptsTest(psql_exe, scriptsroot);
             return ActionResult.Success;
         }
 
@@ -150,7 +148,7 @@ namespace CustomActionEldalin
             return true;
         }
 
-        private static bool create_data_directoryifnotexist(string intidb_exe, string data_dir)
+        private static bool create_data_directoryifnotexist(string initdb_exe, string data_dir)
         {
             // initdb runs only when the data folder is missing. An existing folder is kept as it
             // is, whatever its contents.
@@ -158,7 +156,7 @@ namespace CustomActionEldalin
                 var pinfo = new ProcessStartInfo();
                 pinfo.CreateNoWindow = true;
                 pinfo.UseShellExecute = false;
-                pinfo.FileName = intidb_exe;
+                pinfo.FileName = initdb_exe;
                 pinfo.WindowStyle = ProcessWindowStyle.Hidden;
                 pinfo.RedirectStandardOutput = true;
                 pinfo.RedirectStandardError = true;
