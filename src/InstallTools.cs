@@ -72,22 +72,21 @@ namespace CustomActionEldalin
                     Logger.Log(string.Format("UnpackDatabase[WARNING]: Path {0} already exists! Skipping database unpacking to preserve old data.", _path));
 
                 string _filePath = Path.Combine(path, Constants.pgsql, Constants.bin, Constants.pg_ctl_exe);
-                string _dbFilesPath = Path.Combine(path, Constants.data);
-                ProcessStartInfo poiStartInfo = new ProcessStartInfo();
-                poiStartInfo.WorkingDirectory = path;
-                poiStartInfo.CreateNoWindow = true;
-                poiStartInfo.UseShellExecute = false;
-                poiStartInfo.FileName = _filePath;
-                poiStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                poiStartInfo.RedirectStandardOutput = true;
-                poiStartInfo.RedirectStandardError = true;
+                ProcessStartInfo pinfo = new ProcessStartInfo();
+                pinfo.WorkingDirectory = path;
+                pinfo.CreateNoWindow = true;
+                pinfo.UseShellExecute = false;
+                pinfo.FileName = _filePath;
+                pinfo.WindowStyle = ProcessWindowStyle.Hidden;
+                pinfo.RedirectStandardOutput = true;
+                pinfo.RedirectStandardError = true;
 
                 // -w makes pg_ctl wait for the operation to complete before exiting.
-                poiStartInfo.Arguments = $"register -N {Constants.EldalinDB} -D  \"{_dbFilesPath}\" -w";
+                pinfo.Arguments = $"register -N {Constants.EldalinDB} -D  \"{_path}\" -w";
 
                 try
                 {
-                    using (Process exeProcess = Process.Start(poiStartInfo))
+                    using (Process exeProcess = Process.Start(pinfo))
                     {
                         exeProcess.WaitForExit();
                         // A register failure, for example when the service already exists, is only
@@ -107,11 +106,11 @@ namespace CustomActionEldalin
                 }
 
                 // The same start info is reused with only the arguments changed.
-                poiStartInfo.Arguments = $"start -N {Constants.EldalinDB} -D  \"{_dbFilesPath}\" -w";
+                pinfo.Arguments = $"start -N {Constants.EldalinDB} -D  \"{_path}\" -w";
 
                 try
                 {
-                    using (Process processStart = Process.Start(poiStartInfo))
+                    using (Process processStart = Process.Start(pinfo))
                     {
                         processStart.WaitForExit();
                         if (processStart.ExitCode != 0)
