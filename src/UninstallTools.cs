@@ -35,9 +35,9 @@ namespace CustomActionEldalin {
             } catch (Exception e) {
                 // The collected Logger text is copied to the MSI log before Flush, so it still
                 // appears when uninstall fails.
-                session.Log($"{Logger.Collection}");
+                session.Log(Logger.Collection);
                 Logger.Flush();
-                session.Log($"{e.Message}");
+                session.Log(e.Message);
                 result = ActionResult.Failure;
             }
             return result;
@@ -53,23 +53,23 @@ namespace CustomActionEldalin {
                     // Builds a value of the form STORAGES_LIST|a|b. The first item is the property
                     // name and the rest are the list entries. Duplicate lines in storages.dat are
                     // added once, in first-seen order.
-                    string AI_AllInOne_Folder = $"{AI_storage_list}";
+                    string listboxData = AI_storage_list;
                     List<string> pureList = new List<string>();
                     foreach (string s in readResult) {
                         if (!pureList.Contains(s)) {
                             pureList.Add(s);
-                            AI_AllInOne_Folder += $"|{s}";
+                            listboxData += $"|{s}";
                         }
                     }
                     // This writes a session property, so this action has to run immediate. A
                     // deferred action could not set it.
-                    session[AI_listbox_populate] = AI_AllInOne_Folder;
+                    session[AI_listbox_populate] = listboxData;
                     Logger.Flush();
                 }
 
             } catch (Exception e) {
                 Logger.Log("Failed to list storage directories list.");
-                session.Log($"{e.Message}");
+                session.Log(e.Message);
                 result = ActionResult.Failure;
             }
             return result;
@@ -83,9 +83,9 @@ namespace CustomActionEldalin {
                 result = DeleteStorageDirectories(session.CustomActionData[AI_application_directory]);
                 session.Log($"Succesfully deleted storage directories.");
             } catch (Exception e) {
-                session.Log($"{Logger.Collection}");
+                session.Log(Logger.Collection);
                 Logger.Flush();
-                session.Log($"{e.Message}");
+                session.Log(e.Message);
                 result = ActionResult.Failure;
             }
             return result;
